@@ -320,7 +320,7 @@ public sealed class AppHost : IDisposable
         }
     }
 
-    public async Task<(string userCode, DateTimeOffset expiresAt)> BeginActivationAsync(string deviceName, CancellationToken ct)
+    public async Task<(string userCode, DateTimeOffset expiresAt)> BeginActivationAsync(string deviceName, CancellationToken ct = default)
     {
         // Starting a new activation cancels any earlier poll loop so only one code is ever waited
         // on.

@@ -63,13 +63,13 @@ public sealed class BrireToApiClient
         await EnsureOk(res, ct);
     }
 
-    public async Task HeartbeatAsync(object body, CancellationToken ct)
+    public async Task HeartbeatAsync(object body, CancellationToken ct = default)
     {
         using var res = await _http.PostAsJsonAsync("api/desktop/heartbeat", body, ct);
         await EnsureOk(res, ct);
     }
 
-    public async Task DeactivateAsync(CancellationToken ct)
+    public async Task DeactivateAsync(CancellationToken ct = default)
     {
         using var res = await _http.PostAsync("api/desktop/deactivate", content: null, ct);
         await EnsureOk(res, ct);
@@ -81,7 +81,7 @@ public sealed class BrireToApiClient
     /// </summary>
     public async Task<UploadResponse> UploadAsync(
         IEnumerable<(string FileName, Stream Content)> files,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var payload = new List<object>();
         foreach (var (fileName, content) in files)
@@ -169,6 +169,27 @@ public class ApiResult
     [JsonPropertyName("code")]
     public string? Code { get; set; }
 }
+
+public sealed record ActivationStartRequest(
+    [property: JsonPropertyName("installation_id")] string InstallationId,
+    [property: JsonPropertyName("device_name")] string DeviceName,
+    [property: JsonPropertyName("machine_name")] string MachineName,
+    [property: JsonPropertyName("app_version")] string AppVersion);
+
+public sealed record ActivationPollRequest(
+    [property: JsonPropertyName("activation_id")] string ActivationId,
+    [property: JsonPropertyName("poll_token")] string PollToken);
+
+/// <summary>
+/// Sent for the token exchange, and with the current or new secret for rotate and its confirm.
+/// </summary>
+public sealed record TokenRequest(
+    [property: JsonPropertyName("device_id")] string DeviceId,
+    [property: JsonPropertyName("device_secret")] string DeviceSecret);
+
+public sealed record HeartbeatRequest(
+    [property: JsonPropertyName("app_version")] string AppVersion,
+    [property: JsonPropertyName("os_version")] string OsVersion);
 
 public sealed class ActivationStartResponse : ApiResult
 {

@@ -6,14 +6,6 @@ using System.Timers;
 
 namespace BrireTo.UploadUtility.Services;
 
-public enum LogLevel
-{
-	Info,
-	Warn,
-	Error,
-	Ok,
-}
-
 /// <summary>
 /// Scans removable drives for .ddd files on an interval, ingesting
 /// any not already in the queue.

@@ -675,6 +675,7 @@ public sealed class AppHost : IDisposable
         // Set first so IsActivated turns false at once and running timers or pumps stop doing
         // work.
         _revoked = true;
+        _accessToken = null;
         AppLog.Error($"Device revoked: {message}");
         CredentialStore.Delete(InstallationId);
         _store.ClearOrganisationBinding();

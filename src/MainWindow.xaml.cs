@@ -390,7 +390,9 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             AppLog.Error($"Manual scan failed: {ex.Message}");
-            // The error is logged, but the log only shows if diagnostics are unlocked.
+            // The log only shows if diagnostics are unlocked, so the user is told as well.
+            MessageBox.Show(this, $"Manual scan failed: {ex.Message}", "BrireTo Upload Utility",
+                MessageBoxButton.OK, MessageBoxImage.Warning);
             RefreshLogUi();
         }
     }

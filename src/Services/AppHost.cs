@@ -564,7 +564,21 @@ public sealed class AppHost : IDisposable
                     // Marked uploading before the request so the activity view reflects in-flight
                     // files.
                     _store.MarkStatus(item.Id, "uploading");
-                    files.Add((item.FileName, File.OpenRead(item.StagedPath), item));
+                    try
+                    {
+                        files.Add((item.FileName, File.OpenRead(item.StagedPath), item));
+                    }
+                    catch
+                    {
+                        // Streams already opened for earlier files are released before the error
+                        // goes on, so those staged files do not stay locked.
+                        foreach (var file in files)
+                        {
+                            file.stream.Dispose();
+                        }
+
+                        throw;
+                    }
                 }
 
                 if (files.Count == 0)

@@ -280,8 +280,7 @@ public partial class MainWindow : Window
         EmptyActivityText.Visibility = activity.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         ActivityList.Visibility = activity.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
 
-        var status = _host.GetConnectionStatus();
-        ConnectionStatusText.Text = status.Summary;
+        ConnectionStatusText.Text = _host.GetConnectionStatus().Summary;
 
         if (_diagnosticsUnlocked)
             RefreshLogUi();

@@ -592,7 +592,7 @@ public sealed class AppHost : IDisposable
                 {
                     var result = await _api.UploadAsync(files.Select(f => (f.fileName, f.stream)));
                     var duplicateNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (var d in (IEnumerable<UploadDiscardedRow>?)result.Discarded ?? Enumerable.Empty<UploadDiscardedRow>())
+                    foreach (var d in result.Discarded ?? Enumerable.Empty<UploadDiscardedRow>())
                     {
                         if (!string.IsNullOrWhiteSpace(d.FileName))
                         {

@@ -338,7 +338,7 @@ public sealed class LocalStore : IDisposable
             cmd.ExecuteNonQuery();
             return true;
         }
-        catch (SqliteException ex) when (ex.SqliteErrorCode == 19) // SQLITE_CONSTRAINT (dedup)
+        catch (SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT) // dedup
         {
             return false;
         }

@@ -551,45 +551,31 @@ public sealed class AppHost : IDisposable
             {
                 await EnsureTokenAsync(CancellationToken.None);
                 var files = new List<(string fileName, Stream stream, WorkItem item)>();
-                foreach (var item in batch)
-                {
-                    if (!File.Exists(item.StagedPath))
-                    {
-                        _store.MarkStatus(item.Id, "failed", "Staged file missing");
-                        AppLog.Error($"{item.FileName}: staged file missing");
-                        NotifyUploadFailure($"{item.FileName}: staged file missing");
-                        continue;
-                    }
-
-                    // Marked uploading before the request so the activity view reflects in-flight
-                    // files.
-                    _store.MarkStatus(item.Id, "uploading");
-                    try
-                    {
-                        files.Add((item.FileName, File.OpenRead(item.StagedPath), item));
-                    }
-                    catch
-                    {
-                        // Streams already opened for earlier files are released before the error
-                        // goes on, so those staged files do not stay locked.
-                        foreach (var file in files)
-                        {
-                            file.stream.Dispose();
-                        }
-
-                        throw;
-                    }
-                }
-
-                if (files.Count == 0)
-                {
-                    _dispatcher.Invoke(() => QueueChanged?.Invoke());
-                    return;
-                }
-
-                _dispatcher.Invoke(() => QueueChanged?.Invoke());
                 try
                 {
+                    foreach (var item in batch)
+                    {
+                        if (!File.Exists(item.StagedPath))
+                        {
+                            _store.MarkStatus(item.Id, "failed", "Staged file missing");
+                            AppLog.Error($"{item.FileName}: staged file missing");
+                            NotifyUploadFailure($"{item.FileName}: staged file missing");
+                            continue;
+                        }
+
+                        // Marked uploading before the request so the activity view reflects
+                        // in-flight files.
+                        _store.MarkStatus(item.Id, "uploading");
+                        files.Add((item.FileName, File.OpenRead(item.StagedPath), item));
+                    }
+
+                    if (files.Count == 0)
+                    {
+                        _dispatcher.Invoke(() => QueueChanged?.Invoke());
+                        return;
+                    }
+
+                    _dispatcher.Invoke(() => QueueChanged?.Invoke());
                     var result = await _api.UploadAsync(files.Select(f => (f.fileName, f.stream)));
                     var duplicateNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     foreach (var d in result.Discarded ?? Enumerable.Empty<UploadDiscardedRow>())
@@ -634,7 +620,7 @@ public sealed class AppHost : IDisposable
                 }
                 finally
                 {
-                    // Streams are closed whether the request succeeds or throws, releasing the
+                    // Streams are closed on every path, a failed open included, releasing the
                     // staged files.
                     foreach (var file in files)
                     {
